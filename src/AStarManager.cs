@@ -392,21 +392,18 @@ namespace AStarComponentLibrary.AStarAlgorithm
             // Sets the start event so a thread blocked on it wakes up and can see the stop flag.
             _pathFindingThread1Start.Set();
             _pathFindingThread1.Join();
-            _pathFindingThread1.Abort();
             _pathFindingThread1 = null;
           }
           if (_pathFindingThread2 != null)
           {
             _pathFindingThread2Start.Set();
             _pathFindingThread2.Join();
-            _pathFindingThread2.Abort();
             _pathFindingThread2 = null;
           }
           if (_pathFindingThread3 != null)
           {
             _pathFindingThread3Start.Set();
             _pathFindingThread3.Join();
-            _pathFindingThread3.Abort();
             _pathFindingThread3 = null;
           }
 

@@ -74,6 +74,15 @@ namespace AStarComponentLibrary.AStarAlgorithm
             if (!licValid)
                 return;
 
+            InitAStarArrays(nodeArraySize);
+        }
+
+        /// <summary>
+        /// Builds the heaps, solution lists, neighbour table and tile arrays; the constructor runs
+        /// this once its licence check has passed.
+        /// </summary>
+        internal static void InitAStarArrays(Int32 nodeArraySize)
+        {
             AStarGraph.NodeArraySize = nodeArraySize;
             // The heaps and solution lists get one more row and column than the grid. For example,
             // nodeArraySize 64 gives 65 * 65 = 4225 slots, against 4096 tiles.

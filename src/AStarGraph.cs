@@ -452,9 +452,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     // there is a node, so check if occupied
                     if (!_graph.TryGetValue(key, out tmpNode)) continue;
 
-                    // For a ground query, a node with only an air occupant still falls through to
-                    // the air branch. Because of this, a ground search can report air units.
-                    if (pathNodeType == PathNodeType.Ground && tmpNode.OccupiedByGround != null)
+                    if (pathNodeType == PathNodeType.Ground)
                         occu = tmpNode.OccupiedByGround;
                     else
                     {
@@ -668,11 +666,11 @@ namespace AStarComponentLibrary.AStarAlgorithm
             float nodeCost;
             if (size > 1)
             {
-                // Unlike SetCostToPos, this scans from -1 up to size-1. With size 3 that is
-                // offsets -1..2, a 4x4 block biased toward positive x and y.
-                for (var i = -1; i != size; i++)
+                // This scans the same (2*size-1) square that SetCostToPos fills. With size 3 that
+                // is offsets -2..2, a 5x5 block centred on the cell.
+                for (var i = -1 * (size - 1); i != size; i++)
                 {
-                    for (var j = -1; j != size; j++)
+                    for (var j = -1 * (size - 1); j != size; j++)
                     {
                         var key = (x + i) + ((y + j) * NodeArraySize);
                         if (!_graph.ContainsKey(key)) continue;
@@ -782,7 +780,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             {
                 var goalTransformations = goalNodeTransformations[i];
                 Vector2.Add(ref tmpBlockedPos, ref goalTransformations, out tmpNewPos);
-                var nodeBlocked = IsNodeBlocked(NodeScale.Large, (int)tmpNewPos.X, (int)tmpNewPos.Y);
+                var nodeBlocked = IsNodeBlocked(NodeScale.Small, (int)tmpNewPos.X, (int)tmpNewPos.Y);
                 if (!nodeBlocked)
                 {
                     PossibleGoals.Add(tmpNewPos);

@@ -24,8 +24,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
       _containsKey = new bool[nodeArraySize * nodeArraySize];
     }
     /// <summary>
-    /// Rebuilds a shared list on each call, so two enumerations at once, or one made while Count is
-    /// read, see each other's changes.
+    /// Rebuilds a shared list on each call, so two enumerations at once see each other's changes.
     /// </summary>
     public IEnumerator<KeyValuePair<int, PathNode>> GetEnumerator()
     {
@@ -90,8 +89,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
     }
     public int Count
     {
-      // Reflects only the last enumeration, not the Add and Remove calls since then.
-      get { return _items == null ? 0 : _items.Count; }
+      get { return Keys.Count; }
     }
     public bool IsReadOnly
     {

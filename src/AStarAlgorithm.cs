@@ -601,7 +601,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
         /// <summary>
         /// Checks the four tile corners at (x,y), (x+1,y), (x,y+1) and (x+1,y+1) against the other
         /// point. All comparisons are strict, so on a tie between corners none of the branches runs
-        /// and minPos keeps (posX, posY).
+        /// and minPos keeps (posX, posY). The chosen corner is handed back through posX and posY.
         /// </summary>
         private static void GetClosestCornerNode(ref Int32 posX, ref Int32 posY,
                                                  ref Int32 golX, ref Int32 golY,
@@ -690,6 +690,9 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     minPos.X = sE.Node.X;
                 minPos.Y = sE.Node.Y;
             }
+
+            posX = (Int32)minPos.X;
+            posY = (Int32)minPos.Y;
         }
 
         public static void FindPath_CycleOnce1(IAStarItem aStarItemCaller)
@@ -1334,14 +1337,17 @@ namespace AStarComponentLibrary.AStarAlgorithm
         #region FinalizePath
 
         /// <summary>
-        /// Truncates the goal position directly, without dividing by NodeStride. When direction
+        /// Converts the goal position to tile indices, as the search does. When direction
         /// thinning is off, every node of the route is queued from start to goal, using the
         /// unscaled coordinates.
         /// </summary>
         private static void FinalizePath(List<AStarNode2D> fSolution, IAStarItem aStarItemCaller, Boolean useDirectionOptimization)
         {
-            var mDestX = (int)aStarItemCaller.GoalPosition.X;
-            var mDestY = (int)aStarItemCaller.GoalPosition.Z;
+            var goal = aStarItemCaller.GoalPosition;
+            Vector3 goalPos;
+            ConvertCordsToPathScale(ref goal, out goalPos);
+            var mDestX = (int)goalPos.X;
+            var mDestY = (int)goalPos.Z;
             //If UseDirectionOptimization is set to true then "OptimizePath" will be called
             //to try and optimize the path, otherwise, a solution will be provided to 
             //the IAstarItem objects solution queue.

@@ -281,8 +281,8 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 var key = x + (y * NodeArraySize);
                 AddOrUpdatePathNode(x, y, cost, key);
             }
-            // Any cost change raises this flag on AStarAlgorithm, so the neighbour lists are
-            // flagged for a rebuild. Removing cost or occupants does not raise it.
+            // Any cost change, here or in RemoveCostAtPos, raises this flag on AStarAlgorithm, so
+            // the neighbour lists are flagged for a rebuild. Occupants do not raise it.
             AStarAlgorithm.UpdateNeighborsLists = true;
         }
 
@@ -321,6 +321,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 if (_graph.ContainsKey(key))
                     _graph.Remove(key);
             }
+            AStarAlgorithm.UpdateNeighborsLists = true;
         }
 
         #endregion

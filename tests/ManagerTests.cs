@@ -4,7 +4,6 @@ using AStarComponentLibrary.AStarAlgorithm;
 using AStarInterfaces.AStarAlgorithm;
 using Microsoft.Xna.Framework;
 using Xunit;
-using Engine = AStarComponentLibrary.AStarAlgorithm.AStarAlgorithm;
 
 namespace AStarComponentLibrary.Tests
 {
@@ -79,9 +78,7 @@ namespace AStarComponentLibrary.Tests
         public void ClearForLevelReload_EmptiesTheGraph_NextSearchGoesStraight()
         {
             var manager = NewManager();
-            Engine.InitAStarArrays(10);
-            for (var y = 0; y < 8; y++)
-                manager.IAStarGraph.SetCostToPos(50, y * 10, -1, 1);
+            SearchTests.WallGraph(8);
             Assert.Contains(SearchTests.Search(SearchTests.Request(80, 10)), point => point.Z >= 80);
 
             manager.ClearForLevelReload();

@@ -186,8 +186,8 @@ namespace AStarComponentLibrary.AStarAlgorithm
       return TotalCost.CompareTo(astarNode.TotalCost);
     }
     /// <summary>
-    /// Also disposes every neighbour, and they dispose their own neighbours in turn; because the
-    /// list is cleared only after that pass, linked neighbours can recurse back and forth.
+    /// Also disposes every neighbour, and they dispose their own neighbours in turn; the list is
+    /// cleared before that pass, so a neighbour that links back finds it empty.
     /// </summary>
     public void Dispose(bool disposing)
     {
@@ -195,11 +195,12 @@ namespace AStarComponentLibrary.AStarAlgorithm
 
       if (_neighbors != null)
       {
-        for (int i = 0; i < _neighbors.Count; i++)
-        {
-          _neighbors[i].Dispose(true);
-        }
+        AStarNode2D[] neighbors = _neighbors.ToArray();
         _neighbors.Clear();
+        for (int i = 0; i < neighbors.Length; i++)
+        {
+          neighbors[i].Dispose(true);
+        }
       }
 
       Parent = null;

@@ -67,11 +67,22 @@ namespace AStarComponentLibrary.Tests
         }
 
         [Fact]
-        public void Dispose_AfterCommonInitilization_Returns()
+        public void Dispose_AfterCommonInitilization_AndOfLinkedTiles_Returns()
         {
             var manager = NewManager();
 
             Assert.Null(Record.Exception(() => manager.Dispose()));
+
+            // The engine's Dispose disposes tiles so; each lists its neighbours, which list it back.
+            var tile = new AStarNode2D();
+            var neighbour = new AStarNode2D();
+            tile.Neighbors.Add(neighbour);
+            neighbour.Neighbors.Add(tile);
+
+            tile.Dispose(true);
+
+            Assert.Empty(tile.Neighbors);
+            Assert.Empty(neighbour.Neighbors);
         }
 
         [Fact]

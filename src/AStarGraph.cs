@@ -352,9 +352,9 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 }
                 else// Small scale, just check if we are within the ranges
                 {
-                    // The check allows x or y equal to NodeArraySize, one past the last cell. A
-                    // key built from such a value lands on the next row or beyond the grid.
-                    if (x < 0 || x > NodeArraySize || y < 0 || y > NodeArraySize)
+                    // x or y equal to NodeArraySize is refused, since its key would land on the
+                    // next row or beyond the grid.
+                    if (x < 0 || x > NodeArraySize - 1 || y < 0 || y > NodeArraySize - 1)
                         return false;
                 }
 
@@ -506,7 +506,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 }
                 else// Small scale, just check if we are within the ranges
                 {
-                    if (x < 0 || x > NodeArraySize || y < 0 || y > NodeArraySize)
+                    if (x < 0 || x > NodeArraySize - 1 || y < 0 || y > NodeArraySize - 1)
                         return false;
                 }
 
@@ -557,7 +557,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             }
             else// Small scale, just check if we are within the ranges
             {
-                if (x < 0 || x > NodeArraySize || y < 0 || y > NodeArraySize)
+                if (x < 0 || x > NodeArraySize - 1 || y < 0 || y > NodeArraySize - 1)
                     return false;
             }
 
@@ -577,7 +577,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 // We don't reset the cost if we have occupied water or something
 
                 // is there any cost somewhere, if so, leave the cost node
-                var keepNode = ((tmpNode.OccupiedByAir != null) || (tmpNode.OccupiedByGround != null) || IsNodeBlocked(NodeScale.Small, x, y));
+                var keepNode = ((tmpNode.OccupiedByAir != null) || (tmpNode.OccupiedByGround != null) || IsNodeBlocked(NodeScale.Small, x, y) || (tmpNode.cost > 0));
 
                 if (!keepNode)
                 {
@@ -821,13 +821,15 @@ namespace AStarComponentLibrary.AStarAlgorithm
             }
 
             nodeCost = 0;
-            // Out-of-range coordinates set the cost to -1, but the lookup below still runs. An
-            // out-of-range key that exists in the graph overrides the -1 with its own cost.
+            // Out-of-range coordinates report -1 without a lookup, since their key would alias a
+            // cell of another row.
             if (x < 0 || x > NodeArraySize - 1)
                 nodeCost = -1;
 
             if (y < 0 || y > NodeArraySize - 1)
                 nodeCost = -1;
+
+            if (nodeCost < 0) return;
 
             var key = x + (y * NodeArraySize);
             var success = _graph.ContainsKey(key);

@@ -24,11 +24,11 @@ namespace AStarComponentLibrary.AStarAlgorithm
       _containsKey = new bool[nodeArraySize * nodeArraySize];
     }
     /// <summary>
-    /// Rebuilds a shared list on each call, so two enumerations at once see each other's changes.
+    /// Builds a list of its own on each call, so two enumerations at once do not disturb each other.
     /// </summary>
     public IEnumerator<KeyValuePair<int, PathNode>> GetEnumerator()
     {
-      _items.Clear();
+      List<KeyValuePair<int, PathNode>> items = new List<KeyValuePair<int, PathNode>>();
 
       lock (ThreadLock)
       {
@@ -42,11 +42,11 @@ namespace AStarComponentLibrary.AStarAlgorithm
           KeyValuePair<int, PathNode> itemPair = new KeyValuePair<int, PathNode>(index, _pathNodes[index]);
 
           // add to the collection
-          _items.Add(itemPair);
+          items.Add(itemPair);
         }
       }
 
-      return _items.GetEnumerator();
+      return items.GetEnumerator();
     }
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
     {
@@ -118,13 +118,15 @@ namespace AStarComponentLibrary.AStarAlgorithm
       if (key < 0 || key >= _pathNodes.Length)
         return (false);
 
+      bool removed;
       lock (ThreadLock)
       {
-        // Only the flag is cleared; the stale node stays in the slot and is still returned by the
-        // indexer.
+        // Only the flag is cleared; the stale node stays in the slot, but the indexer no longer
+        // returns it.
+        removed = _containsKey[key];
         _containsKey[key] = false;
       }
-      return (true);
+      return (removed);
     }
     public bool TryGetValue(int key, out PathNode value)
     {
@@ -143,8 +145,8 @@ namespace AStarComponentLibrary.AStarAlgorithm
       get
       {
         if (key < 0 || key >= _pathNodes.Length) throw new ArgumentOutOfRangeException("key");
-        
-        // Returns whatever the slot holds even when the key is absent.
+        if (!_containsKey[key]) throw new KeyNotFoundException();
+
         return _pathNodes[key];
       }
       set

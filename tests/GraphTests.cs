@@ -38,6 +38,8 @@ namespace AStarComponentLibrary.Tests
             Assert.Equal(7, CostAt(graph, 4, 6));
             Assert.Equal(7, CostAt(graph, 6, 4));
             Assert.Equal(0, CostAt(graph, 7, 5));
+            // Out of range: its key would alias cell (2, 3).
+            Assert.Equal(-1, CostAt(graph, 12, 2));
 
             graph.RemoveCostAtPos(50, 50, 2);
             graph.RemoveCostAtPos(20, 30, 1);
@@ -112,15 +114,20 @@ namespace AStarComponentLibrary.Tests
         }
 
         [Fact]
-        public void Occupants_RemovalOnABlockedNodeKeepsIt()
+        public void Occupants_RemovalOnABlockedOrCostedNodeKeepsIt()
         {
             var graph = NewGraph();
             graph.SetCostToPos(20, 20, -1, 1);
+            graph.SetCostToPos(40, 20, (int)BlockedType.Shrub, 1);
             var cell = new Point(2, 2);
+            var shrub = new Point(4, 2);
             graph.SetOccupiedByToIndex(ref cell, NodeScale.Small, PathNodeType.Ground, "tank");
+            graph.SetOccupiedByToIndex(ref shrub, NodeScale.Small, PathNodeType.Ground, "jeep");
 
             Assert.False(graph.RemoveOccupiedByAtIndex(ref cell, NodeScale.Small, PathNodeType.Ground));
             Assert.True(graph.IsNodeBlocked(NodeScale.Small, 2, 2));
+            Assert.False(graph.RemoveOccupiedByAtIndex(ref shrub, NodeScale.Small, PathNodeType.Ground));
+            Assert.Equal(1, CostAt(graph, 4, 2));
         }
 
         [Fact]

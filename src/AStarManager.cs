@@ -160,15 +160,19 @@ namespace AStarComponentLibrary.AStarAlgorithm
       ReInitAStarArrays(nodeArraySize);
     }
     /// <summary>
-    /// Queues are emptied before the algorithm and graph are cleared, so no worker picks up an old
-    /// request for the new level; arrays are then rebuilt at the current size.
+    /// Queues are emptied, under the lock the workers dequeue with, before the algorithm and graph
+    /// are cleared, so no worker picks up an old request for the new level; arrays are then
+    /// rebuilt at the current size.
     /// </summary>
     public void ClearForLevelReload()
     {
-      _searchRequests.Clear();
-      _searchRequests1.Clear();
-      _searchRequests2.Clear();
-      _searchRequests3.Clear(); 
+      lock (SearchRequestsThreadLock)
+      {
+        _searchRequests.Clear();
+        _searchRequests1.Clear();
+        _searchRequests2.Clear();
+        _searchRequests3.Clear(); 
+      }
 
       AStarAlgorithm.ClearForLevelReload();
       IAStarGraph.ClearForLevelReload();
@@ -218,7 +222,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
     }
     /// <summary>
     /// Worker 1 loop: takes one request per pass from its own queue and runs one search cycle on
-    /// it; the start and end events are not waited on here.
+    /// it, then sets its end event for the frame wait; the start event is not waited on here.
     /// </summary>
     private static void PathFindingThreadMethod1()
     {
@@ -241,6 +245,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             }
             AStarAlgorithm.FindPath_SetNodes1(item, item.SetAdjToClosestNode);
             AStarAlgorithm.FindPath_CycleOnce1(item);
+            _pathFindingThread1End.Set();
           }
         }
         catch
@@ -273,6 +278,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             }
             AStarAlgorithm.FindPath_SetNodes2(item, item.SetAdjToClosestNode);
             AStarAlgorithm.FindPath_CycleOnce2(item);
+            _pathFindingThread2End.Set();
           } 
         }
         catch
@@ -304,6 +310,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             }
             AStarAlgorithm.FindPath_SetNodes3(item, item.SetAdjToClosestNode);
             AStarAlgorithm.FindPath_CycleOnce3(item);
+            _pathFindingThread3End.Set();
           }
         }
         catch

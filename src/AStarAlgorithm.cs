@@ -152,8 +152,8 @@ namespace AStarComponentLibrary.AStarAlgorithm
 
 
         /// <summary>
-        /// The order of these eight offsets is the index order used for MoveCost in the search:
-        /// clockwise, starting at (0,-1). Straight steps cost 1.0 and diagonal steps cost 1.4.
+        /// The order of these eight offsets is the order of each tile's neighbour list: clockwise,
+        /// starting at (0,-1). Straight steps cost 1.0 and diagonal steps cost 1.4.
         /// </summary>
         private static void InitPossibleNeighborsList()
         {
@@ -648,8 +648,10 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 var isOccupiedRet = AStarGraph.GetOccupiedByAtIndex(ref pt, NodeScale.PathNodeScale,
                                                                             pathNodeType, out occupiedBy);
                 if (!isOccupiedRet)
+                {
                     minPos.X = nW.Node.X;
-                minPos.Y = nW.Node.Y;
+                    minPos.Y = nW.Node.Y;
+                }
             }
             if (distB < distA && distB < distC && distB < distD)
             {
@@ -661,8 +663,10 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 var isOccupiedRet = AStarGraph.GetOccupiedByAtIndex(ref pt, NodeScale.PathNodeScale,
                                                                             pathNodeType, out occupiedBy);
                 if (!isOccupiedRet)
+                {
                     minPos.X = nE.Node.X;
-                minPos.Y = nE.Node.Y;
+                    minPos.Y = nE.Node.Y;
+                }
             }
             if (distC < distA && distC < distB && distC < distD)
             {
@@ -674,8 +678,10 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 var isOccupiedRet = AStarGraph.GetOccupiedByAtIndex(ref pt, NodeScale.PathNodeScale,
                                                                            pathNodeType, out occupiedBy);
                 if (!isOccupiedRet)
+                {
                     minPos.X = sW.Node.X;
-                minPos.Y = sW.Node.Y;
+                    minPos.Y = sW.Node.Y;
+                }
             }
             if (distD < distA && distD < distB && distD < distC)
             {
@@ -687,8 +693,10 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 var isOccupiedRet = AStarGraph.GetOccupiedByAtIndex(ref pt, NodeScale.PathNodeScale,
                                                                             pathNodeType, out occupiedBy);
                 if (!isOccupiedRet)
+                {
                     minPos.X = sE.Node.X;
-                minPos.Y = sE.Node.Y;
+                    minPos.Y = sE.Node.Y;
+                }
             }
 
             posX = (Int32)minPos.X;
@@ -705,7 +713,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
             //as the goal changes.
             var goalPoint = new Vector2(_goalPoint1.X, _goalPoint1.Y);
 
-            var posNeighborPoints = PossibleNeighborPoints;
             // One call does at most MaxRevPerRun expansions and then returns with the search state
             // kept in the static heaps. The caller calls again to continue where it stopped.
             for (var revCount = 0; revCount < MaxRevPerRun; revCount++)
@@ -740,7 +747,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     {
                         if (_fOpenList1.Count > 0)
                         {
-                            for (var i = 0; i < _fOpenList1.Count; i++)
+                            for (var i = _fOpenList1.Count; i > 0; i--)
                             {
                                 var tmp = _fOpenList1.Root;
                                 _fOpenList1.RemoveRoot();
@@ -826,8 +833,9 @@ namespace AStarComponentLibrary.AStarAlgorithm
                         continue;
 
                     var flag = false;
-                    //The cost for this node.
-                    var cost = nodeCurrent.Cost + posNeighborPoints[i].MoveCost;
+                    //The cost for this node: 1.4 for a diagonal step, 1.0 for a straight one. Tiles
+                    //on the map edge omit neighbours, so the list index does not give the direction.
+                    var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
                     var xNbY = nodeNeighbor.TilePosition;
@@ -924,7 +932,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
             //as the goal changes.
             var goalPoint = new Vector2(_goalPoint2.X, _goalPoint2.Y);
 
-            var posNeighborPoints = PossibleNeighborPoints;
             for (var revCount = 0; revCount < MaxRevPerRun; revCount++)
             {
                 //If the timer has exceeded the maximum elapsed amount,
@@ -957,7 +964,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     {
                         if (_fOpenList2.Count > 0)
                         {
-                            for (var i = 0; i < _fOpenList2.Count; i++)
+                            for (var i = _fOpenList2.Count; i > 0; i--)
                             {
                                 var tmp = _fOpenList2.Root;
                                 _fOpenList2.RemoveRoot();
@@ -1029,8 +1036,9 @@ namespace AStarComponentLibrary.AStarAlgorithm
                         continue;
 
                     var flag = false;
-                    //The cost for this node.
-                    var cost = nodeCurrent.Cost + posNeighborPoints[i].MoveCost;
+                    //The cost for this node: 1.4 for a diagonal step, 1.0 for a straight one. Tiles
+                    //on the map edge omit neighbours, so the list index does not give the direction.
+                    var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
                     var xNbY = nodeNeighbor.TilePosition;
@@ -1117,7 +1125,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
             //as the goal changes.
             var goalPoint = new Vector2(_goalPoint3.X, _goalPoint3.Y);
 
-            var posNeighborPoints = PossibleNeighborPoints;
             for (var revCount = 0; revCount < MaxRevPerRun; revCount++)
             {
                 //If the timer has exceeded the maximum elapsed amount,
@@ -1151,7 +1158,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     {
                         if (_fOpenList3.Count > 0)
                         {
-                            for (var i = 0; i < _fOpenList3.Count; i++)
+                            for (var i = _fOpenList3.Count; i > 0; i--)
                             {
                                 var tmp = _fOpenList3.Root;
                                 _fOpenList3.RemoveRoot();
@@ -1224,8 +1231,9 @@ namespace AStarComponentLibrary.AStarAlgorithm
                         continue;
 
                     var flag = false;
-                    //The cost for this node.
-                    var cost = nodeCurrent.Cost + posNeighborPoints[i].MoveCost;
+                    //The cost for this node: 1.4 for a diagonal step, 1.0 for a straight one. Tiles
+                    //on the map edge omit neighbours, so the list index does not give the direction.
+                    var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
                     var xNbY = nodeNeighbor.TilePosition;

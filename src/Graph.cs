@@ -14,8 +14,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
     private readonly PathNode[] _pathNodes;
     private readonly bool[] _containsKey;
 
-    private readonly List<KeyValuePair<int, PathNode>> _items = new List<KeyValuePair<int, PathNode>>();
-
     public Graph(int nodeArraySize)
     {
       // Adds one border cell on each side: a size of 57 gives 59 x 59 = 3481 slots.
@@ -62,7 +60,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
     {
       Array.Clear(_pathNodes, 0, _pathNodes.Length);
       Array.Clear(_containsKey, 0, _containsKey.Length);
-      _items.Clear();
     }
     public bool Contains(KeyValuePair<int, PathNode> item)
     {

@@ -108,10 +108,10 @@ namespace AStarComponentLibrary.AStarAlgorithm
             // True only when all three tile lists already exist. In that case the tiles and the
             // neighbour table are not built again on later constructions, because this state is
             // static and shared by every instance.
-            var aSMTileListsAreNull = (_aStarMapTiles1 != null && _aStarMapTiles2 != null &&
-                                       _aStarMapTiles3 != null);
+            var aStarMapTileListsExist = (_aStarMapTiles1 != null && _aStarMapTiles2 != null &&
+                                          _aStarMapTiles3 != null);
 
-            if (!aSMTileListsAreNull)
+            if (!aStarMapTileListsExist)
             {
                 _aStarMapTiles1 = new List<AStarNode2D>(gArraySize);
                 _aStarMapTiles2 = new List<AStarNode2D>(gArraySize);
@@ -838,14 +838,14 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
-                    var xNbY = nodeNeighbor.TilePosition;
+                    var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
                     float tileCost;
-                    AStarGraph.GetNodeCost(xNbY.X, xNbY.Y, out tileCost);
+                    AStarGraph.GetNodeCost(neighborPosition.X, neighborPosition.Y, out tileCost);
 
                     //Get the distance from the goal node.
-                    var posNeighbor = new Vector2(xNbY.X, xNbY.Y);
+                    var posNeighbor = new Vector2(neighborPosition.X, neighborPosition.Y);
                     float goalSquaredDelta;
                     Vector2.DistanceSquared(ref posNeighbor, ref goalPoint, out goalSquaredDelta);
 
@@ -1041,14 +1041,14 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
-                    var xNbY = nodeNeighbor.TilePosition;
+                    var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
                     float tileCost;
-                    AStarGraph.GetNodeCost(xNbY.X, xNbY.Y, out tileCost);
+                    AStarGraph.GetNodeCost(neighborPosition.X, neighborPosition.Y, out tileCost);
 
                     //Get the distance from the goal node.
-                    var posNeighbor = new Vector2(xNbY.X, xNbY.Y);
+                    var posNeighbor = new Vector2(neighborPosition.X, neighborPosition.Y);
                     float goalSquaredDelta;
                     Vector2.DistanceSquared(ref posNeighbor, ref goalPoint, out goalSquaredDelta);
 
@@ -1236,14 +1236,14 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
                     var xCurY = nodeCurrent.TilePosition;
-                    var xNbY = nodeNeighbor.TilePosition;
+                    var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
                     float tileCost;
-                    AStarGraph.GetNodeCost(xNbY.X, xNbY.Y, out tileCost);
+                    AStarGraph.GetNodeCost(neighborPosition.X, neighborPosition.Y, out tileCost);
 
                     //Get the distance from the goal node.
-                    var posNeighbor = new Vector2(xNbY.X, xNbY.Y);
+                    var posNeighbor = new Vector2(neighborPosition.X, neighborPosition.Y);
                     float goalSquaredDelta;
                     Vector2.DistanceSquared(ref posNeighbor, ref goalPoint, out goalSquaredDelta);
 

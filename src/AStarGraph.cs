@@ -133,13 +133,13 @@ namespace AStarComponentLibrary.AStarAlgorithm
             // PathNodeForSaving is copied into the list by value on each Add, so reusing the one
             // local variable for every entry is sound. Occupants are never copied, so units are
             // not saved.
-            var tmpFPND = new PathNodeForSaving();
+            var tmpSavedNode = new PathNodeForSaving();
             foreach (var pair in _graph)
             {
-                tmpFPND.X = pair.Value.x;
-                tmpFPND.Y = pair.Value.y;
-                tmpFPND.Cost = pair.Value.cost;
-                tmpBlockingData.Add(tmpFPND);
+                tmpSavedNode.X = pair.Value.x;
+                tmpSavedNode.Y = pair.Value.y;
+                tmpSavedNode.Cost = pair.Value.cost;
+                tmpBlockingData.Add(tmpSavedNode);
             }
             return tmpBlockingData;
         }
@@ -956,11 +956,11 @@ namespace AStarComponentLibrary.AStarAlgorithm
             
             for (var i = 0; i < tmpBlockingData.Count; i++)
             {
-                var tmpFPND = tmpBlockingData[i];
+                var tmpSavedNode = tmpBlockingData[i];
                 // Saved X and Y are grid cells. They are multiplied back by the stride so that
                 // SetCostToPos's division returns the same cells. This only holds when
                 // pathNodeStride equals the current NodeStride.
-                SetCostToPos(tmpFPND.X * pathNodeStride, tmpFPND.Y * pathNodeStride, tmpFPND.Cost, 1);
+                SetCostToPos(tmpSavedNode.X * pathNodeStride, tmpSavedNode.Y * pathNodeStride, tmpSavedNode.Cost, 1);
             }
 
             // re-init the arrays so they can be cleared properly for another initialization

@@ -15,7 +15,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
   /// </summary>
   public sealed class AStarManager : GameComponent, IAStarManager, ICommonInitilization, IDisposable
   {
-    private static IgnoreOccupiedBy _ignoreOccubiedByFlag;
+    private static IgnoreOccupiedBy _ignoreOccupiedByFlag;
     /// <summary>
     /// Intake queue filled by FindPath_Init; only ProcessSearchRequests drains it, on the game
     /// thread.
@@ -352,7 +352,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             continue;
 
           // Keeps only the flag of the last request handled.
-          _ignoreOccubiedByFlag = aStarItem.IgnoreOccupiedByFlag;
+          _ignoreOccupiedByFlag = aStarItem.IgnoreOccupiedByFlag;
 
           switch (_aStarThreadEngineToUse)
           {

@@ -837,7 +837,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     //on the map edge omit neighbours, so the list index does not give the direction.
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
-                    var xCurY = nodeCurrent.TilePosition;
                     var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
@@ -1040,7 +1039,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     //on the map edge omit neighbours, so the list index does not give the direction.
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
-                    var xCurY = nodeCurrent.TilePosition;
                     var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
@@ -1235,7 +1233,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
                     //on the map edge omit neighbours, so the list index does not give the direction.
                     var cost = nodeCurrent.Cost + ((nodeNeighbor.X != nodeCurrent.X && nodeNeighbor.Y != nodeCurrent.Y) ? 1.4f : 1.0f);
 
-                    var xCurY = nodeCurrent.TilePosition;
                     var neighborPosition = nodeNeighbor.TilePosition;
 
                     //Retrieve the cost from the tile.
@@ -1707,8 +1704,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
                 if (object2 == null)
                     return 1;
 
-                var node1 = object1;
-                return node1.CompareTo(object2);
+                return object1.CompareTo(object2);
             }
         }
 

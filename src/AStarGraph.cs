@@ -880,9 +880,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
             y /= NodeStride;
 
             var key = x + (y * NodeArraySize);
-            var tmp = _graph.ContainsKey(key);
-
-            return tmp;
+            return _graph.ContainsKey(key);
         }
 
         /// <summary>

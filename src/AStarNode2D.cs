@@ -145,8 +145,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
     {
       if (aNode == null)
         return false;
-      AStarNode2D state = aNode;
-      return state.X == _fx && state.Y == _fy;
+      return aNode.X == _fx && aNode.Y == _fy;
     }
 
     /// <summary>

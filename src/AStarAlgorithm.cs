@@ -153,7 +153,7 @@ namespace AStarComponentLibrary.AStarAlgorithm
 
         /// <summary>
         /// The order of these eight offsets is the order of each tile's neighbour list: clockwise,
-        /// starting at (0,-1). Straight steps cost 1.0 and diagonal steps cost 1.4.
+        /// starting at (0,-1).
         /// </summary>
         private static void InitPossibleNeighborsList()
         {
@@ -161,7 +161,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
                                        {
                                            X = 0,
                                            Y = -1,
-                                           MoveCost = 1.0f,
                                        };
             // PossibleNeighborPoint is a struct, so Add stores a copy. Changing the same local
             // afterwards does not alter the entries already added.
@@ -169,37 +168,30 @@ namespace AStarComponentLibrary.AStarAlgorithm
 
             possibleNeighbor.X = 1;
             possibleNeighbor.Y = -1;
-            possibleNeighbor.MoveCost = 1.4f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = 1;
             possibleNeighbor.Y = 0;
-            possibleNeighbor.MoveCost = 1.0f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = 1;
             possibleNeighbor.Y = 1;
-            possibleNeighbor.MoveCost = 1.4f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = 0;
             possibleNeighbor.Y = 1;
-            possibleNeighbor.MoveCost = 1.0f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = -1;
             possibleNeighbor.Y = 1;
-            possibleNeighbor.MoveCost = 1.4f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = -1;
             possibleNeighbor.Y = 0;
-            possibleNeighbor.MoveCost = 1.0f;
             PossibleNeighborPoints.Add(possibleNeighbor);
 
             possibleNeighbor.X = -1;
             possibleNeighbor.Y = -1;
-            possibleNeighbor.MoveCost = 1.4f;
             PossibleNeighborPoints.Add(possibleNeighbor);
         }
 
@@ -1739,7 +1731,6 @@ namespace AStarComponentLibrary.AStarAlgorithm
 
         private struct PossibleNeighborPoint
         {
-            public float MoveCost;
             public int X;
             public int Y;
         }
